@@ -1,0 +1,3 @@
+-- Polish data localization
+INSERT INTO Misc (Name, Description) VALUES ('LanguageUpdate', 'PL')
+GO

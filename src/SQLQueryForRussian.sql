@@ -1,0 +1,3 @@
+-- Russian data localization
+INSERT INTO Misc (Name, Description) VALUES ('LanguageUpdate', 'RU')
+GO
