@@ -81,8 +81,11 @@ class Session
 					m_iPacketSize = BitConverter.ToInt32(bMessage, 8);
 			}
 		}
-		catch (IOException)
+		catch (Exception e)
 		{
+			// A closed connection ends the session quietly; anything else ends it with a line in the log.
+			if (!(e is IOException))
+				Console.WriteLine("session ended: " + e.Message);
 		}
 		finally
 		{
