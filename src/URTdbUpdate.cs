@@ -200,6 +200,7 @@ namespace URT2dbServicePack
 				strError = string.Format("{0}\n{1}", strError, LoadResourceText(105 + m_LanguageID));
 				MessageBox.Show(strError, GetProductName(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				Close();
+				return;
 			}
 
 			bool bError = ExecuteUpdateScript(objConn, out strError);
@@ -426,11 +427,14 @@ namespace URT2dbServicePack
 					}
 
 					objConn.ConnectionString = strConnection;
-					objConn.Open();
+					if(!OpenConnection(objConn, out strError))
+					{
+						return false;
+					}
 				}
 				else
 				{
-					System.Windows.Forms.Application.Exit();
+					return false;
 				}
 			}
 
@@ -476,7 +480,10 @@ namespace URT2dbServicePack
 					}
 
 					objConn.ConnectionString = strConnection;
-					objConn.Open();
+					if(!OpenConnection(objConn, out strError))
+					{
+						return false;
+					}
 				}
 				else
 				{

@@ -71,6 +71,7 @@ namespace URT2dbServicePack.Tests
 		private string m_strDatabase;
 		private string m_strTitle;
 		private int m_iLogins;
+		private string m_strLoginPassword = "secret";
 
 		public UpdateTests(StandIn objStandIn)
 		{
@@ -109,7 +110,7 @@ namespace URT2dbServicePack.Tests
 			}
 		}
 
-		// Starts the program as Main does, logs in as sa in each login dialog it opens, and returns its message boxes as "caption: text".
+		// Starts the program as Main does, logs in as sa in each login dialog it opens (or cancels it when m_strLoginPassword is null), and returns its message boxes as "caption: text".
 		private List<string> Run(params string[] arrArgs)
 		{
 			List<string> arrMessages = new List<string>();
@@ -125,8 +126,8 @@ namespace URT2dbServicePack.Tests
 					{
 						m_iLogins++;
 						objForm.Controls["txtUserName"].Text = "sa";
-						objForm.Controls["txtPassword"].Text = "secret";
-						((Button)objForm.Controls["btnOK"]).PerformClick();
+						objForm.Controls["txtPassword"].Text = m_strLoginPassword;
+						((Button)objForm.Controls[m_strLoginPassword == null ? "btnCancel" : "btnOK"]).PerformClick();
 					}
 					else if (objForm != objUpdate)
 					{
@@ -188,6 +189,16 @@ namespace URT2dbServicePack.Tests
 			Assert.Equal(new[] { SUCCESS }, Run(Connection("sa", "wrong")));
 			Assert.Equal(1, m_iLogins);
 			Assert.Equal("2.4.3.002", Query("SELECT Description FROM Misc WHERE Name = 'Version'"));
+
+			// A wrong password typed in the dialog, or the dialog cancelled, is told once and leaves the database as it was.
+			NewDatabase();
+			m_strLoginPassword = "wrong";
+			string strMessage = Run(Connection("sa", "wrong")).Single();
+			Assert.Contains("Login failed", strMessage);
+			Assert.EndsWith(NOT_UPDATED, strMessage);
+			m_strLoginPassword = null;
+			Assert.EndsWith(NOT_UPDATED, Run(Connection("sa", "wrong")).Single());
+			Assert.Equal("2.4.1.000", Query("SELECT Description FROM Misc WHERE Name = 'Version'"));
 		}
 
 		[Fact]
