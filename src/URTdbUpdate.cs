@@ -251,6 +251,8 @@ namespace URT2dbServicePack
 			{
 				strError = string.Format("{0}\n{1}", strError, LoadResourceText(105 + m_LanguageID));
 				MessageBox.Show(strError, GetProductName(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				objConn.Close();
+				objConn.Dispose();
 			}
 
 			Close();
@@ -301,6 +303,10 @@ namespace URT2dbServicePack
 							// compared against the version that script wrote, not the starting
 							// one.
 							bReturn = GetMiscVersion(objConn, out strVersion, out iVersion, out strError);
+							if(!bReturn)
+							{
+								break;
+							}
 						}
 					}
 				}
