@@ -277,10 +277,8 @@ namespace URT2dbServicePack
 
 				if (iVersion == System.Convert.ToInt32(LATEST_VERSION.Replace(".", "")))
 				{
-					{
-						strError = LoadResourceText(120 + m_LanguageID);
-						return false;
-					}
+					strError = LoadResourceText(120 + m_LanguageID);
+					return false;
 				}
 
 				if (bReturn)
