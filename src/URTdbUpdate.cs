@@ -975,7 +975,7 @@ namespace URT2dbServicePack
 			}
 			
 			byte bvalue;
-			int bLengthY = (int) ((lengthY * 5) / 8);
+			int bLengthY = (lengthY * 5) / 8;
 			byte [] bFinC = new byte[bLengthY];
 			byte[] b_mask = {1, 2, 4, 8, 16, 32, 64, 128};
 			
@@ -987,9 +987,9 @@ namespace URT2dbServicePack
 					// of output byte iIndex+i, so each character supplies one bit to each of the 5
 					// bytes.
 					bvalue = Convert.ToByte(bCrypt[cryptIndex+iIndex1] - 48);
-					if(bvalue > Convert.ToByte(9)) { bvalue -= Convert.ToByte(7); }
-					if(bvalue >= Convert.ToByte(24)) { bvalue--; } 
-					if(bvalue >= Convert.ToByte(18)) { bvalue--; }
+					if(bvalue > 9) { bvalue -= 7; }
+					if(bvalue >= 24) { bvalue--; } 
+					if(bvalue >= 18) { bvalue--; }
 			        
 					bCrypt[cryptIndex+iIndex1] = bvalue;
 			        
