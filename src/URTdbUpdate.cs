@@ -501,7 +501,7 @@ namespace URT2dbServicePack
 			return true;
 		}
 
-		private bool DBUpdate(string strSQLFile, string releaseVersion, SqlConnection objConn, out string strError)
+		private bool DBUpdate(string strSQLFile, string strDBVersion, SqlConnection objConn, out string strError)
 		{
 			strError = string.Empty;
 				
@@ -513,7 +513,7 @@ namespace URT2dbServicePack
 					return false;
 				}
 
-				int iDBVersion = System.Convert.ToInt32(releaseVersion.Replace(".", ""));
+				int iDBVersion = System.Convert.ToInt32(strDBVersion.Replace(".", ""));
 				int iAppVersion = System.Convert.ToInt32(LATEST_VERSION.Replace(".", ""));
 				//check for the new database version
 				if (iDBVersion >= 200001 && iDBVersion < iAppVersion)
@@ -535,7 +535,7 @@ namespace URT2dbServicePack
 				}
 				else
 				{
-					strError = LoadResourceText(117 + m_LanguageID) + " " + releaseVersion;
+					strError = LoadResourceText(117 + m_LanguageID) + " " + strDBVersion;
 					return false;
 				}
 				
