@@ -283,9 +283,9 @@ namespace URT2dbServicePack
 
 				if (bReturn)
 				{
-					foreach (string iterator in arrayReleaseSP)
+					foreach (string strRelease in arrayReleaseSP)
 					{
-						arrRelease = iterator.Split('|');
+						arrRelease = strRelease.Split('|');
 						int iDBRelease = System.Convert.ToInt32(arrRelease[0].Replace(".", ""));
 						string strDBSQLScript = arrRelease[1];
 						
